@@ -38,6 +38,7 @@ namespace PNGToMultiDPITIFF
             ForegroundProperty = DependencyProperty.Register("Foreground", typeof(Brush), typeof(NativeButtonChrome), new FrameworkPropertyMetadata(new SolidColorBrush(Colors.Transparent), OnForegroundChanged));
             AnimatedProperty = DependencyProperty.Register("Animated", typeof(AnimationSettings), typeof(NativeButtonChrome), new UIPropertyMetadata(AnimationSettings.Default));
             UpdateThemeHandle();
+            RunOnVisualStyleChange(UpdateThemeHandle);
         }
 
         private static void OnTransitionStateChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
@@ -866,9 +867,7 @@ namespace PNGToMultiDPITIFF
 
                 if (IsWindows8HighContrast())
                 {
-                    // This tests currentState rather than the local state, unlike the other two
-                    // foreground choices.
-                    if (state == PUSHBUTTONSTATES.PBS_DEFAULTED || this.currentState == PUSHBUTTONSTATES.PBS_HOT)
+                    if (state == PUSHBUTTONSTATES.PBS_DEFAULTED || state == PUSHBUTTONSTATES.PBS_HOT)
                     {
                         this.Foreground = SystemColors.HighlightTextBrush;
                     }

@@ -7,6 +7,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using Microsoft.Win32;
 
 namespace PNGToMultiDPITIFF
 {
@@ -116,6 +117,20 @@ namespace PNGToMultiDPITIFF
         protected static bool IsWindows8HighContrast()
         {
             return Environment.OSVersion.Version >= new Version(6, 2) && SystemParameters.HighContrast;
+        }
+
+        /// <summary>
+        /// Runs update each time Windows reports that the visual style changed.
+        /// </summary>
+        protected static void RunOnVisualStyleChange(Action update)
+        {
+            SystemEvents.UserPreferenceChanged += delegate(object s, UserPreferenceChangedEventArgs e)
+            {
+                if (e.Category == UserPreferenceCategory.VisualStyle)
+                {
+                    update();
+                }
+            };
         }
 
         [StructLayout(LayoutKind.Sequential)]

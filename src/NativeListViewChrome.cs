@@ -37,6 +37,7 @@ namespace PNGToMultiDPITIFF
         {
             DefaultStyleKeyProperty.OverrideMetadata(typeof(NativeListViewChrome), new FrameworkPropertyMetadata(typeof(NativeListViewChrome)));
             UpdateThemeHandle();
+            RunOnVisualStyleChange(UpdateThemeHandle);
         }
 
         public NativeListViewChrome()

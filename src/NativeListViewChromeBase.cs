@@ -41,11 +41,12 @@ namespace PNGToMultiDPITIFF
             }
 
             // The explorer-styled class is tried first; only when it fails is the plain class
-            // opened, and IsExplorerThemeAvailable is then left unchanged.
+            // opened, and IsExplorerThemeAvailable is then set false.
             hTheme = NativeChromeBase.OpenThemeData(IntPtr.Zero, "EXPLORER::LISTVIEW");
             if (hTheme == IntPtr.Zero)
             {
                 hTheme = NativeChromeBase.OpenThemeData(IntPtr.Zero, "LISTVIEW");
+                IsExplorerThemeAvailable = false;
                 return;
             }
 

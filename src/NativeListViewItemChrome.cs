@@ -47,6 +47,7 @@ namespace PNGToMultiDPITIFF
         {
             DefaultStyleKeyProperty.OverrideMetadata(typeof(NativeListViewItemChrome), new FrameworkPropertyMetadata(typeof(NativeListViewItemChrome)));
             UpdateThemeHandle();
+            RunOnVisualStyleChange(UpdateThemeHandle);
         }
 
         public NativeListViewItemChrome()

@@ -318,6 +318,7 @@ namespace PNGToMultiDPITIFF {
             AnimatedProperty = DependencyProperty.Register("Animated", typeof(AnimationSettings), typeof(NativeScrollBarChrome),
                 new UIPropertyMetadata(AnimationSettings.Default));
             NativeScrollBarChrome.UpdateThemeHandle();
+            RunOnVisualStyleChange(NativeScrollBarChrome.UpdateThemeHandle);
         }
         
         /// <summary>
@@ -523,8 +524,9 @@ namespace PNGToMultiDPITIFF {
                     }
                     else {
                         // Progress is elapsed milliseconds divided by the theme duration, capped
-                        // at 255. Example: 100 ms into a 200 ms transition gives alpha 127.
-                        byte alpha = ((byte)(System.Math.Min(255d, (255d * (transitionstopwatch.ElapsedMilliseconds / transitiontime)))));
+                        // at 255. Example: 100 ms into a 200 ms transition gives alpha 127. A
+                        // duration of 0 divides to infinity and shows the end image at once.
+                        byte alpha = ((byte)(System.Math.Min(255d, (255d * ((double)transitionstopwatch.ElapsedMilliseconds / transitiontime)))));
                         // closestState tracks whichever state is visually closer; the next state
                         // change starts from it, so an interrupted fade does not jump back.
                         if (alpha < 128) {
@@ -543,7 +545,7 @@ namespace PNGToMultiDPITIFF {
         
         /// <summary>
         /// While pressed the pressed look wins, so mouse-over changes start no transition then.
-        /// Both branches for leaving mouse-over go to Normal, even when RenderHover is set.
+        /// Leaving mouse-over goes to Hover while RenderHover is set, and to Normal otherwise.
         /// </summary>
         private static void OnRenderMouseOverChanged(DependencyObject o, DependencyPropertyChangedEventArgs e) {
             NativeScrollBarChrome n = ((NativeScrollBarChrome)(o));
@@ -556,7 +558,7 @@ namespace PNGToMultiDPITIFF {
                         }
                         else {
                             if (n.RenderHover) {
-                                n.currentState = GenericStates.Normal;
+                                n.currentState = GenericStates.Hover;
                             }
                             else {
                                 n.currentState = GenericStates.Normal;
