@@ -323,8 +323,8 @@ namespace PNGToMultiDPITIFF {
         
         /// <summary>
         /// The starting state follows the same priority as DrawBackground: disabled, then pressed,
-        /// then mouse over. All three tracking fields start equal, so no transition runs until a
-        /// property changes.
+        /// then mouse over; RenderHover is never set at construction, so hover is left out. All
+        /// three tracking fields start equal, so no transition runs until a property changes.
         /// </summary>
         public NativeScrollBarChrome() {
             GenericStates state = GenericStates.Normal;
@@ -818,7 +818,7 @@ namespace PNGToMultiDPITIFF {
         
         /// <summary>
         /// Non-animated path. It works out the state directly from the flags, checking disabled,
-        /// then pressed, then mouse over. Hover is not considered here.
+        /// then pressed, then mouse over, then hover.
         /// </summary>
         protected override void DrawBackground(System.Windows.Media.DrawingContext dc, ref Rect bounds) {
             if (hTheme == System.IntPtr.Zero) {
@@ -839,6 +839,9 @@ namespace PNGToMultiDPITIFF {
                     }
                     else if (RenderMouseOver) {
                         state = GenericStates.Hot;
+                    }
+                    else if (RenderHover) {
+                        state = GenericStates.Hover;
                     }
                     dc.DrawImage(images[((int)(state))], bounds);
                 }
