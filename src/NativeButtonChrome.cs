@@ -325,11 +325,11 @@ namespace PNGToMultiDPITIFF
 
             // draw the new bitmap to the DC
 
-            SelectObject(mdc, this.hbitmaps[(int)tostate - 1]);
+            IntPtr oldBitmap = SelectObject(mdc, this.hbitmaps[(int)tostate - 1]);
 
             // copy the new bitmap to the transition DC
 
-            SelectObject(mdcTemp, this.transitionHbitmap);
+            IntPtr oldTempBitmap = SelectObject(mdcTemp, this.transitionHbitmap);
 
             BLENDFUNCTION blend = new BLENDFUNCTION()
             {
@@ -356,6 +356,10 @@ namespace PNGToMultiDPITIFF
             };
 
             AlphaBlend(mdcTemp, 0, 0, width, height, mdc, 0, 0, width, height, blend);
+
+            // Selecting the earlier bitmaps back lets UpdateBitmaps delete these ones later.
+            SelectObject(mdc, oldBitmap);
+            SelectObject(mdcTemp, oldTempBitmap);
         }
 
         protected static void UpdateThemeHandle()
@@ -782,8 +786,8 @@ namespace PNGToMultiDPITIFF
                 int cy;
 
                 // An infinite measure size cannot be rounded to an int, so it is clamped to
-                // int.MaxValue first. With DPIratio above 1, multiplying that value is still out
-                // of int range when it is cast.
+                // int.MaxValue first, and again after scaling, since with DPIratio above 1 the
+                // product is out of int range.
                 if (double.IsInfinity(boundingRect.Width))
                 {
                     cx = int.MaxValue;
@@ -806,8 +810,8 @@ namespace PNGToMultiDPITIFF
                               {
                                   _Left = 0,
                                   _Top = 0,
-                                  _Right = (int)Math.Ceiling(cx * DPIratio),
-                                  _Bottom = (int)Math.Ceiling(cy * DPIratio)
+                                  _Right = (int)Math.Min(Math.Ceiling(cx * DPIratio), int.MaxValue),
+                                  _Bottom = (int)Math.Min(Math.Ceiling(cy * DPIratio), int.MaxValue)
                               };
 
                 RECT content;
@@ -818,10 +822,9 @@ namespace PNGToMultiDPITIFF
             }
             else
             {
-                // The border size is divided by DPIratio here, while GetBackgroundRect uses it
-                // unscaled, so the two rectangles are not exact inverses without a theme.
-                double cx = SystemParameters.ThickVerticalBorderWidth / DPIratio;
-                double cy = SystemParameters.ThickHorizontalBorderHeight / DPIratio;
+                // The border size is already in layout units, as in GetBackgroundRect.
+                double cx = SystemParameters.ThickVerticalBorderWidth;
+                double cy = SystemParameters.ThickHorizontalBorderHeight;
 
                 contentRect = new Rect(
                     new Point(boundingRect.Left + cx, boundingRect.Top + cy),
@@ -940,13 +943,13 @@ namespace PNGToMultiDPITIFF
             {
                 for (int i = 0; i < this.memsections.Length; i++)
                 {
-                    DeleteObject(this.memsections[i]);
+                    CloseHandle(this.memsections[i]);
                 }
             }
 
             if (this.transitionMemsection != IntPtr.Zero)
             {
-                DeleteObject(this.transitionMemsection);
+                CloseHandle(this.transitionMemsection);
             }
 
             if (this.transitionHbitmap != IntPtr.Zero)
@@ -967,7 +970,7 @@ namespace PNGToMultiDPITIFF
                 this.memsections[i - 1] = CreateFileMapping((IntPtr)fileMapping, IntPtr.Zero, FileMapProtection.PageReadWrite, 0, byteCount, null);
                 this.hbitmaps[i - 1] = CreateDIBSection(hdc, ref bmi, 0/* DIB_RGB_COLORS */, out _, this.memsections[i - 1], 0);
 
-                SelectObject(mdc, this.hbitmaps[i - 1]);
+                IntPtr oldBitmap = SelectObject(mdc, this.hbitmaps[i - 1]);
 
                 if (hTheme != IntPtr.Zero)
                 {
@@ -1012,6 +1015,8 @@ namespace PNGToMultiDPITIFF
                         FillRect(mdc, ref buttonradius, brush);
                     }
                 }
+
+                SelectObject(mdc, oldBitmap);
             }
 
             // This is a separate pass after all drawing is done. Each image in images[i] is backed

@@ -297,6 +297,9 @@ namespace PNGToMultiDPITIFF
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
         protected static extern IntPtr CreateFileMapping(IntPtr hFile, IntPtr lpFileMappingAttributes, FileMapProtection flProtect, uint dwMaximumSizeHigh, uint dwMaximumSizeLow, string lpName);
 
+        [DllImport("kernel32.dll")]
+        protected static extern bool CloseHandle(IntPtr hObject);
+
         [DllImport("msimg32.dll")]
         protected static extern bool AlphaBlend(IntPtr hdcDest, int xoriginDest, int yoriginDest, int wDest, int hDest, IntPtr hdcSrc, int xoriginSrc, int yoriginSrc, int wSrc, int hSrc, BLENDFUNCTION ftn);
     }

@@ -172,7 +172,7 @@ namespace PNGToMultiDPITIFF
             {
                 int wDPI;
                 // An infinite measure size cannot be rounded to an int, so it is clamped to
-                // int.MaxValue before scaling.
+                // int.MaxValue before scaling, and again after it.
                 if (double.IsInfinity(boundingRect.Width))
                     wDPI = int.MaxValue;
                 else
@@ -188,8 +188,8 @@ namespace PNGToMultiDPITIFF
                 {
                     _Left = 0,
                     _Top = 0,
-                    _Right = (int)Math.Ceiling(wDPI * DPIratio),
-                    _Bottom = (int)Math.Ceiling(hDPI * DPIratio)
+                    _Right = (int)Math.Min(Math.Ceiling(wDPI * DPIratio), int.MaxValue),
+                    _Bottom = (int)Math.Min(Math.Ceiling(hDPI * DPIratio), int.MaxValue)
                 };
 
                 NativeChromeBase.RECT rcContent;
@@ -205,8 +205,8 @@ namespace PNGToMultiDPITIFF
             }
             else
             {
-                double width = SystemParameters.ThickVerticalBorderWidth / DPIratio;
-                double height = SystemParameters.ThickHorizontalBorderHeight / DPIratio;
+                double width = SystemParameters.ThickVerticalBorderWidth;
+                double height = SystemParameters.ThickHorizontalBorderHeight;
 
                 return new Rect(new Point(boundingRect.Left + width, boundingRect.Top + height),
                         new Point(boundingRect.Right - width, boundingRect.Bottom - height));
@@ -267,12 +267,12 @@ namespace PNGToMultiDPITIFF
             //leak reduction
             if (this.memsections != null)
             {
-                NativeChromeBase.DeleteObject(this.memsections[0]);
+                NativeChromeBase.CloseHandle(this.memsections[0]);
             }
             //memleak reduction
             if (transitionMemsection != IntPtr.Zero)
             {
-                NativeChromeBase.DeleteObject(transitionMemsection);
+                NativeChromeBase.CloseHandle(transitionMemsection);
             }
             //memleak reduction
             if (transitionHbitmap != IntPtr.Zero)
@@ -305,7 +305,7 @@ namespace PNGToMultiDPITIFF
             hbitmaps[0] = NativeChromeBase.CreateDIBSection(hdc, ref bi, 0, out transitionBits, memsections[0], 0);
             // Selecting the new bitmap into the memory DC makes the following GDI or theme calls
             // draw into the shared memory section.
-            NativeChromeBase.SelectObject(mdc, hbitmaps[0]);
+            IntPtr oldBitmap = NativeChromeBase.SelectObject(mdc, hbitmaps[0]);
 
             if (hTheme != IntPtr.Zero)
             {
@@ -320,6 +320,10 @@ namespace PNGToMultiDPITIFF
                 NativeChromeBase.DrawEdge(mdc, ref rcCopy, (uint)NativeMethods.EDGEBITS.BDR_SUNKENOUTER | (uint)NativeMethods.EDGEBITS.BDR_SUNKENINNER, (uint)NativeMethods.EDGEBITS.BF_RECT | (uint)NativeMethods.EDGEBITS.BF_ADJUST);                
                 NativeChromeBase.FillRect(mdc, ref rcCopy, hbr);
             }
+
+            // The earlier bitmap goes back into mdc, so this one is free to be deleted on the next
+            // rebuild.
+            NativeChromeBase.SelectObject(mdc, oldBitmap);
 
             // The BitmapSource is created after drawing and reads the same memory section the DC
             // drew into.

@@ -286,8 +286,8 @@ namespace PNGToMultiDPITIFF
                 {
                     _Left = 0,
                     _Top = 0,
-                    _Right = (int)Math.Ceiling(wDPI * DPIratio),
-                    _Bottom = (int)Math.Ceiling(hDPI * DPIratio)
+                    _Right = (int)Math.Min(Math.Ceiling(wDPI * DPIratio), int.MaxValue),
+                    _Bottom = (int)Math.Min(Math.Ceiling(hDPI * DPIratio), int.MaxValue)
                 };
 
                 NativeChromeBase.RECT rcContent;
@@ -303,8 +303,8 @@ namespace PNGToMultiDPITIFF
             }
             else
             {
-                double width = SystemParameters.ThickVerticalBorderWidth / DPIratio;
-                double height = SystemParameters.ThickHorizontalBorderHeight / DPIratio;
+                double width = SystemParameters.ThickVerticalBorderWidth;
+                double height = SystemParameters.ThickHorizontalBorderHeight;
 
                 return new Rect(new Point(boundingRect.Left + width, boundingRect.Top + height),
                         new Point(boundingRect.Right - width, boundingRect.Bottom - height));
@@ -435,13 +435,13 @@ namespace PNGToMultiDPITIFF
             {
                 for (int j = 0; j < this.memsections.Length; j++)
                 {
-                    NativeChromeBase.DeleteObject(this.memsections[j]);
+                    NativeChromeBase.CloseHandle(this.memsections[j]);
                 }
             }
             //memleak reduction
             if (transitionMemsection != IntPtr.Zero)
             {
-                NativeChromeBase.DeleteObject(transitionMemsection);
+                NativeChromeBase.CloseHandle(transitionMemsection);
             }
             //memleak reduction
             if (transitionHbitmap != IntPtr.Zero)
@@ -475,7 +475,7 @@ namespace PNGToMultiDPITIFF
                     sizeInBytes,
                     null);
                 hbitmaps[n - 1] = NativeChromeBase.CreateDIBSection(hdc, ref bi, 0, out bits, memsections[n - 1], 0);
-                NativeChromeBase.SelectObject(mdc, hbitmaps[n - 1]);
+                IntPtr oldBitmap = NativeChromeBase.SelectObject(mdc, hbitmaps[n - 1]);
 
                 if (hTheme != IntPtr.Zero && IsExplorerThemeAvailable)
                 {
@@ -504,6 +504,8 @@ namespace PNGToMultiDPITIFF
                             break;
                     }
                 }
+
+                NativeChromeBase.SelectObject(mdc, oldBitmap);
             }
 
             // BitmapSources are made only after all states are drawn so each wraps a fully painted

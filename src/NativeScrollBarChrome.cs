@@ -419,7 +419,7 @@ namespace PNGToMultiDPITIFF {
                     foreach (SCROLLBARSTYLESTATES toState in System.Enum.GetValues(typeof(SCROLLBARSTYLESTATES))) {
                         if (fromState != toState) {
                             uint transitionduration;
-                            NativeChromeBase.GetThemeTransitionDuration(NativeScrollBarChromeBase.hTheme, ((int)(SCROLLBARPARTS.SBP_LOWERTRACKHORZ)), ((int)(fromState)), ((int)(toState)), TMT_TRANSITIONDURATIONS, out transitionduration);
+                            NativeChromeBase.GetThemeTransitionDuration(NativeScrollBarChromeBase.hTheme, ((int)(SCROLLBARPARTS.SBP_UPPERTRACKHORZ)), ((int)(fromState)), ((int)(toState)), TMT_TRANSITIONDURATIONS, out transitionduration);
                             transitionDurationsHorizontalTrackLeft[((int)(fromState)), ((int)(toState))] = transitionduration;
                         }
                     }
@@ -431,7 +431,7 @@ namespace PNGToMultiDPITIFF {
                     foreach (SCROLLBARSTYLESTATES toState in System.Enum.GetValues(typeof(SCROLLBARSTYLESTATES))) {
                         if (fromState != toState) {
                             uint transitionduration;
-                            NativeChromeBase.GetThemeTransitionDuration(NativeScrollBarChromeBase.hTheme, ((int)(SCROLLBARPARTS.SBP_LOWERTRACKVERT)), ((int)(fromState)), ((int)(toState)), TMT_TRANSITIONDURATIONS, out transitionduration);
+                            NativeChromeBase.GetThemeTransitionDuration(NativeScrollBarChromeBase.hTheme, ((int)(SCROLLBARPARTS.SBP_LOWERTRACKHORZ)), ((int)(fromState)), ((int)(toState)), TMT_TRANSITIONDURATIONS, out transitionduration);
                             transitionDurationsHorizontalTrackRight[((int)(fromState)), ((int)(toState))] = transitionduration;
                         }
                     }
@@ -443,7 +443,7 @@ namespace PNGToMultiDPITIFF {
                     foreach (SCROLLBARSTYLESTATES toState in System.Enum.GetValues(typeof(SCROLLBARSTYLESTATES))) {
                         if (fromState != toState) {
                             uint transitionduration;
-                            NativeChromeBase.GetThemeTransitionDuration(NativeScrollBarChromeBase.hTheme, ((int)(SCROLLBARPARTS.SBP_LOWERTRACKHORZ)), ((int)(fromState)), ((int)(toState)), TMT_TRANSITIONDURATIONS, out transitionduration);
+                            NativeChromeBase.GetThemeTransitionDuration(NativeScrollBarChromeBase.hTheme, ((int)(SCROLLBARPARTS.SBP_UPPERTRACKVERT)), ((int)(fromState)), ((int)(toState)), TMT_TRANSITIONDURATIONS, out transitionduration);
                             transitionDurationsVerticalTrackUpper[((int)(fromState)), ((int)(toState))] = transitionduration;
                         }
                     }
@@ -488,8 +488,8 @@ namespace PNGToMultiDPITIFF {
             // read and write from the origin for that many pixels.
             int width = ((int)(System.Math.Round(bounds.Width * NativeChromeBase.DPIratio)));
             int height = ((int)(System.Math.Round(bounds.Height * NativeChromeBase.DPIratio)));
-            NativeChromeBase.SelectObject(mdc, hbitmaps[((int)(tostate)) - 1]);
-            NativeChromeBase.SelectObject(mdcTemp, transitionHbitmap);
+            IntPtr oldBitmap = NativeChromeBase.SelectObject(mdc, hbitmaps[((int)(tostate)) - 1]);
+            IntPtr oldTempBitmap = NativeChromeBase.SelectObject(mdcTemp, transitionHbitmap);
             NativeChromeBase.BLENDFUNCTION blend = new NativeChromeBase.BLENDFUNCTION(0, 0, 255, 0);
             bool result = NativeChromeBase.AlphaBlend(mdcTemp, 0, 0, width, height,
                 mdc, 0, 0, width, height,
@@ -499,6 +499,8 @@ namespace PNGToMultiDPITIFF {
             result = NativeChromeBase.AlphaBlend(mdcTemp, 0, 0, width, height,
                 mdc, 0, 0, width, height,
                 blend2);
+            NativeChromeBase.SelectObject(mdc, oldBitmap);
+            NativeChromeBase.SelectObject(mdcTemp, oldTempBitmap);
         }
         
         protected override void DrawBackgroundAnimated(System.Windows.Media.DrawingContext dc, ref Rect bounds) {
@@ -883,7 +885,7 @@ namespace PNGToMultiDPITIFF {
             rc._Top = 0;
             uint type = 0;
             IntPtr bits;
-            // Every earlier GDI bitmap and mapping is deleted before new ones are made at the new
+            // Every earlier GDI bitmap and mapping is released before new ones are made at the new
             // size; this method runs on each size change, so skipping it would leak a set of
             // handles every time.
             if (hbitmaps != null) {
@@ -893,11 +895,11 @@ namespace PNGToMultiDPITIFF {
             }
             if (memsections != null) {
                 for (int i = 0; i < memsections.Length; i++) {
-                    NativeChromeBase.DeleteObject(memsections[i]);
+                    NativeChromeBase.CloseHandle(memsections[i]);
                 }
             }
             if (transitionMemsection != System.IntPtr.Zero) {
-                NativeChromeBase.DeleteObject(transitionMemsection);
+                NativeChromeBase.CloseHandle(transitionMemsection);
             }
             if (transitionHbitmap != System.IntPtr.Zero) {
                 NativeChromeBase.DeleteObject(transitionHbitmap);
@@ -917,7 +919,7 @@ namespace PNGToMultiDPITIFF {
             for (int i = 1; i < images.Length; i++) {
                 memsections[i - 1] = NativeChromeBase.CreateFileMapping(new System.IntPtr(fd), System.IntPtr.Zero, NativeChromeBase.FileMapProtection.PageReadWrite, 0, imagesize, null);
                 hbitmaps[i - 1] = NativeChromeBase.CreateDIBSection(NativeChromeBase.hdc, ref bi, type, out bits, memsections[i - 1], 0);
-                NativeChromeBase.SelectObject(mdc, hbitmaps[i - 1]);
+                IntPtr oldBitmap = NativeChromeBase.SelectObject(mdc, hbitmaps[i - 1]);
                 if (NativeScrollBarChromeBase.hTheme != System.IntPtr.Zero) {
                     // On major version 6 and later DrawThemeBackground writes alpha itself, so no
                     // key colour is filled in.
@@ -1076,15 +1078,18 @@ namespace PNGToMultiDPITIFF {
                         IntPtr bitmap = NativeChromeBase.CreateBitmap(2, 2, 1, ((uint)(bpp)), gcHandle.AddrOfPinnedObject());
                         IntPtr brush = NativeChromeBase.CreatePatternBrush(bitmap);
                         // The pattern brush is selected into mdc for PatBlt, which fills the whole
-                        // bitmap with the selected brush.
-                        NativeChromeBase.SelectObject(mdc, brush);
+                        // bitmap with the selected brush; it is deselected again so it can be
+                        // deleted.
+                        IntPtr oldBrush = NativeChromeBase.SelectObject(mdc, brush);
                         NativeChromeBase.SetBrushOrgEx(NativeChromeBase.hdc, 0, 0, System.IntPtr.Zero);
                         NativeChromeBase.PatBlt(mdc, 0, 0, rect.Width, rect.Height, patcopy);
+                        NativeChromeBase.SelectObject(mdc, oldBrush);
                         NativeChromeBase.DeleteObject(brush);
                         NativeChromeBase.DeleteObject(bitmap);
                         gcHandle.Free();
                     }
                 }
+                NativeChromeBase.SelectObject(mdc, oldBitmap);
             }
             for (int i = 1; i < images.Length; i++) {
                 BitmapSource source = Imaging.CreateBitmapSourceFromMemorySection(memsections[i - 1], rc.Width, rc.Height, format, stride, 0);
