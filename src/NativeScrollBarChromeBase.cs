@@ -9,8 +9,9 @@ namespace PNGToMultiDPITIFF
     {
         protected NativeScrollBarChromeBase() : base()
         {
-            // Starting from the current shared handle means a fresh instance redraws its bitmaps
-            // only after the handle is next replaced, not on its first render.
+            // Starting from the current shared handle means a fresh instance does not rebuild on
+            // its first render: ArrangeOverride builds its bitmaps on the first arrange, and
+            // OnRender rebuilds them only after the handle is next replaced.
             this.hThemeOld = NativeScrollBarChromeBase.hTheme;
         }
 
